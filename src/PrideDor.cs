@@ -44,7 +44,7 @@ internal static class Program
 
 internal static class VerificadorApi
 {
-    private static readonly Uri Endpoint = new("https://verificacion.example/EquipoVerificar.ashx");
+    private static readonly Uri Endpoint = new(Environment.GetEnvironmentVariable("PRIDEDOR_VERIFICACION") ?? "https://verificacion.example/EquipoVerificar.ashx");
     /// <summary>
     /// Redirects are not followed, so a 3xx answer reaches the status check as it is and never
     /// counts as approval.
