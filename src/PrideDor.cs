@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -138,7 +137,7 @@ internal static class HuellaEquipo
         using var buscador = new System.Management.ManagementObjectSearcher(@"root\CIMV2", "SELECT UUID FROM Win32_ComputerSystemProduct");
         buscador.Options.Timeout = TimeSpan.FromSeconds(8);
         using var resultados = buscador.Get();
-        foreach (System.Management.ManagementObject fila in resultados.Cast<System.Management.ManagementObject>())
+        foreach (System.Management.ManagementObject fila in resultados)
         using (fila)
         {
             if (Guid.TryParse(fila["UUID"] as string, out Guid uuid) && EsValido(uuid) && uuid != Generico1 && uuid != Generico2)
