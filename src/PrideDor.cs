@@ -37,7 +37,7 @@ internal static class Program
         var (estado, _) = await VerificadorApi.EnviarAsync(reto, huella, CancellationToken.None).ConfigureAwait(false);
         // Only 204 counts as approval; every other status, including 2xx codes other than 204,
         // gives exit code 3.
-        return estado == 204 ? 0 : 3;
+        return estado == (int)HttpStatusCode.NoContent ? 0 : 3;
     }
 }
 
